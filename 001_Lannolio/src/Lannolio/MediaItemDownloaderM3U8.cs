@@ -5,7 +5,7 @@ using M3U8Parser.ExtXType;
 using Service.Analytic;
 using Service.Configurations;
 using Service.Helpers;
-using Service.Helpers.Logger;
+using Lannolio.UpdateService.Logger;
 using Service.MediaConverters;
 using System;
 using System.Collections.Generic;

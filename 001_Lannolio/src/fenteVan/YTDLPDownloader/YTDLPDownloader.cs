@@ -4,7 +4,7 @@ using fenteVan;
 using Service.Analytic;
 using Service.Configurations;
 using Service.Helpers;
-using Service.Helpers.Logger;
+using Lannolio.UpdateService.Logger;
 using Service.MediaConverters;
 using System;
 using System.Diagnostics;

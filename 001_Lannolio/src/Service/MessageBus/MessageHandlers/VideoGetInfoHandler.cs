@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Service.Helpers;
-using Service.Helpers.Logger;
+using Lannolio.UpdateService.Logger;
 using Service.MessageBus.Messages;
 
 namespace Service.MessageBus.MessageHandlers
