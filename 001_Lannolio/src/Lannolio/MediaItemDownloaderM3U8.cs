@@ -383,9 +383,9 @@ namespace Lannolio
                 }
             }
 
-            // With no match, the last stream that has a resolution is used. If no stream has a
-            // resolution, the list is empty and indexing it throws.
-            return streamsList[streamsList.Count - 1];
+            // With no match, the last stream that has a resolution is used; if no stream has a
+            // resolution, the last stream.
+            return streamsList.Count > 0 ? streamsList[streamsList.Count - 1] : masterPlaylist.Streams[masterPlaylist.Streams.Count - 1].Uri;
         }
 
         public List<string> GetMediaURLFromM3U8(string m3u8Content)
@@ -537,10 +537,8 @@ namespace Lannolio
             // Merge all segment files into a single output file
             using (var outputStream = new FileStream(outputFile, FileMode.Create))
             {
-                // Segments are joined in ordinal order of their URI strings, not playlist order.
-                // The two agree only when names sort the same way, for example zero-padded
-                // numbers.
-                foreach (var file in _mediaFilenames.OrderBy(f => f))
+                // Segments are joined in playlist order.
+                foreach (var file in _mediaFilenames)
                 {
                     var input = Path.Combine(_destinationPathConfiguration.TempDirectory, Path.GetFileName(file));
                     using (var inputStream = new FileStream(input, FileMode.Open, FileAccess.Read))
