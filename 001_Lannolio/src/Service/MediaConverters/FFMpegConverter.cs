@@ -12,13 +12,12 @@ namespace Service.MediaConverters
     /// </summary>
     public class FFMpegConverter
     {
-        public delegate void ErrorEvent();
-        public delegate void SuccessEvent();
-        public delegate void ProccessEvent(string line);
-
-        public event ErrorEvent OnErrorEvent;
-        public event SuccessEvent OnSuccessEvent;
-        public event ProccessEvent OnProccessEvent;
+        public event Action OnErrorEvent;
+        public event Action OnSuccessEvent;
+        /// <summary>
+        /// Each line that ffmpeg writes to stderr.
+        /// </summary>
+        public event Action<string> OnProccessEvent;
 
         private static readonly string[] AudioFormats = { "mp3", "m4a" };
 

@@ -4,8 +4,5 @@ namespace Lannolio.Downloader.Exceptions
 {
     public class TooManyRetriesException : Exception
     {
-        public TooManyRetriesException(string message) : base(message)
-        {
-        }
     }
 }
