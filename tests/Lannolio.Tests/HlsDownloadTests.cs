@@ -86,11 +86,16 @@ namespace Lannolio.Tests
         }
 
         [Fact]
-        public void MissingPlaylistGivesError404()
+        public void MissingPlaylistGivesError404AndMissingSegmentsError403()
         {
             var (item, _) = Download("none.m3u8");
 
             TestMedia.WaitUntil(item, MediaItemStatus.Error404);
+
+            // More failing segments than download slots.
+            File.WriteAllText(Path.Combine(_media.Folder, "gone.m3u8"), File.ReadAllText(Path.Combine(_media.Folder, "144", "index.m3u8")).Replace("segment", "gone/segment"));
+            (item, _) = Download("gone.m3u8");
+            TestMedia.WaitUntil(item, MediaItemStatus.Error403);
         }
 
         [Fact]

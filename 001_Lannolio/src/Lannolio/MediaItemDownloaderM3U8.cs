@@ -471,23 +471,33 @@ namespace Lannolio
 
                 downloadTasks.Add(Task.Run(async () =>
                 {
-                    // The semaphore caps concurrent HTTP transfers at maxConcurrentDownloads. A
-                    // task that returns early after a stop never releases its slot.
+                    // The semaphore caps concurrent HTTP transfers at maxConcurrentDownloads. Every
+                    // task releases its slot, also when it returns early or fails.
                     await semaphore.WaitAsync();
-                    // Set by Pause, Cancel or Stop; queued tasks leave without downloading.
-                    if (_isStopped)
+                    try
                     {
-                        return;
-                    }
+                        // Set by Pause, Cancel or Stop; queued tasks leave without downloading.
+                        if (_isStopped)
+                        {
+                            return;
+                        }
 
-                    string result = await DownloadFileAsync(client, uri, _cts.Token);
-                    if (!string.IsNullOrEmpty(result))
-                    {
-                        _downloadedFilenames.Add(result);
-                        completedDownloads++;
-                        mediaItem.Progress = (completedDownloads * 100) / _mediaFilenames.Count;
+                        string result = await DownloadFileAsync(client, uri, _cts.Token);
+                        if (!string.IsNullOrEmpty(result))
+                        {
+                            // Segments complete on several threads at once.
+                            lock (semaphore)
+                            {
+                                _downloadedFilenames.Add(result);
+                                completedDownloads++;
+                                mediaItem.Progress = (completedDownloads * 100) / _mediaFilenames.Count;
+                            }
+                        }
                     }
-                    semaphore.Release();
+                    finally
+                    {
+                        semaphore.Release();
+                    }
                 }, _cts.Token));
             }
 
