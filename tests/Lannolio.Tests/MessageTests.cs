@@ -25,6 +25,13 @@ namespace Lannolio.Tests
                 var video = JObject.Parse((string)reply["data"]["message"]);
                 Assert.Equal("clip", (string)video["id"]);
                 Assert.Equal(server.Url + "clip.mp4", (string)video["url"]);
+
+                // Asked for subtitles, the JSON holds an object in an object mid-line.
+                File.WriteAllText(Path.Combine(folder, "subs.m3u8"), "#EXTM3U\n#EXT-X-MEDIA:TYPE=SUBTITLES,GROUP-ID=\"s\",NAME=\"English\",LANGUAGE=\"en\",URI=\"en.m3u8\"\n#EXT-X-STREAM-INF:BANDWIDTH=100000,SUBTITLES=\"s\"\nclip.m3u8\n");
+                line = "{\"id\":\"9\",\"action\":\"video.get-info\",\"data\":{\"url\":\"" + server.Url + "subs.m3u8\",\"params\":[\"write-subs\"]}}";
+                reply = JObject.Parse(handler.Handle(new MessageBase { Id = "9" }, line));
+                video = JObject.Parse((string)reply["data"]["message"]);
+                Assert.Equal("vtt", (string)video["requested_subtitles"]["en"]["ext"]);
             }
 
             var missing = JObject.Parse(handler.Handle(new MessageBase { Id = "8" }, "{\"id\":\"8\",\"data\":{}}"));

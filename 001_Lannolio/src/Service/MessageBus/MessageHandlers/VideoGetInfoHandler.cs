@@ -156,7 +156,7 @@ namespace Service.MessageBus.MessageHandlers
         private List<string> ExtractJsonObjects(string rawText)
         {
             var results = new List<string>();
-            string pattern = "\\{\"id\":.*?\\}\\}"; // 比較鬆散的開頭與結尾
+            string pattern = "\\{\"id\":.*\\}"; // 每行一個物件，貪婪匹配到該行最後的 }
             var matches = Regex.Matches(rawText, pattern);
 
             foreach (Match m in matches)
