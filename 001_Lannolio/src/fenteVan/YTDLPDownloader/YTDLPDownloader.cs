@@ -77,6 +77,7 @@ namespace fenteVan.YTDLPDownloader
                 {
                     mediaItem.Status = MediaItemStatus.Paused;
                     _analyticClient.SendDownloadInfo("paused", mediaItem);
+                    return;
                 }
 
                 mediaItem.Status = MediaItemStatus.Downloading;
@@ -212,8 +213,9 @@ namespace fenteVan.YTDLPDownloader
             var downloadLimit = ytSetting.DownloadSpeedLimit + "M";
             // The output template and the exec hook both point at the same path, so whatever file
             // yt-dlp produces ends up as the ".lannolio" file the converter reads; "{}" is escaped
-            // as "{{}}" so yt-dlp receives the literal placeholder for the finished file path.
-            string cmdLine = $"-N {numberOfThreads} -r {downloadLimit} -f {QuoteArgument(formatId)} -o \"{outPath}\" --exec \"move /y {{}} {outPath}\" {QuoteArgument(_downloadURl)}";
+            // as "{{}}" so yt-dlp receives the literal placeholder for the finished file path, and
+            // the destination is quoted within the command, since the path may hold spaces.
+            string cmdLine = $"-N {numberOfThreads} -r {downloadLimit} -f {QuoteArgument(formatId)} -o \"{outPath}\" --exec \"move /y {{}} \\\"{outPath}\\\"\" {QuoteArgument(_downloadURl)}";
             // prepare the process
             _downloadProcess = new Process
             {
@@ -248,6 +250,7 @@ namespace fenteVan.YTDLPDownloader
             var completed = await Task.WhenAny(waitForExitTask, timeoutTask);
             if (completed == timeoutTask)
             {
+                KillProcesses();
                 throw new TimeoutException("Download process timed out.");
             }
 
@@ -301,15 +304,15 @@ namespace fenteVan.YTDLPDownloader
                 string text = data.Substring(start, end - start).Trim();
                 // Units are tried from largest to smallest: "B" is removed last, since stripping
                 // it from "MiB" or "KiB" first would leave "Mi" or "Ki" and fail to parse anyway.
-                if (float.TryParse(text.Replace("MiB",""), out float size))
+                if (float.TryParse(text.Replace("MiB",""), NumberStyles.Float, CultureInfo.InvariantCulture, out float size))
                 {
                     return (long)(size * 1024 * 1024);
                 }
-                if (float.TryParse(text.Replace("KiB", ""), out size))
+                if (float.TryParse(text.Replace("KiB", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out size))
                 {
                     return (long)(size * 1024);
                 }
-                if (float.TryParse(text.Replace("B", ""), out size))
+                if (float.TryParse(text.Replace("B", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out size))
                 {
                     return (long)size;
                 }
@@ -327,15 +330,15 @@ namespace fenteVan.YTDLPDownloader
             if (start > 0 && end - start > 3)
             {
                 string text = data.Substring(start, end - start).Trim();
-                if (float.TryParse(text.Replace("MiB/s",""), out float speed))
+                if (float.TryParse(text.Replace("MiB/s",""), NumberStyles.Float, CultureInfo.InvariantCulture, out float speed))
                 {
                     return speed * 1024 * 1024;
                 }
-                else if (float.TryParse(text.Replace("KiB/s",""), out float t2))
+                else if (float.TryParse(text.Replace("KiB/s",""), NumberStyles.Float, CultureInfo.InvariantCulture, out float t2))
                 {
                     return t2 * 1024;
                 }
-                else if (float.TryParse(text.Replace("B/s",""), out float t3))
+                else if (float.TryParse(text.Replace("B/s",""), NumberStyles.Float, CultureInfo.InvariantCulture, out float t3))
                 {
                     return t3;
                 }
@@ -383,7 +386,7 @@ namespace fenteVan.YTDLPDownloader
                     int percentageIndex = percentagePart.IndexOf("%");
                     if (percentageIndex != -1)
                     {
-                        if (double.TryParse(percentagePart.Substring(0, percentageIndex).Trim(), out double percentage))
+                        if (double.TryParse(percentagePart.Substring(0, percentageIndex).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double percentage))
                         {
                             // The size is read only from the 0% line, and assigned to video or
                             // audio depending on which stage is in progress.
@@ -602,15 +605,18 @@ namespace fenteVan.YTDLPDownloader
             mediaItem.RemoveOutputFile();
         }
         /// <summary>
-        /// async void: callers continue without waiting for the kill to finish. Both the detected
-        /// yt-dlp processes and the launched process are killed; errors are swallowed, since a
-        /// process may already have exited.
+        /// async void: callers continue without waiting for the kill to finish, so it works on the
+        /// processes of the moment it is called, not on those a quick resume starts. Both the
+        /// detected yt-dlp processes and the launched process are killed; errors are swallowed,
+        /// since a process may already have exited.
         /// </summary>
         private async void KillProcesses()
         {
-            if (ytDlpCurProcessIds != null)
+            var curProcessIds = ytDlpCurProcessIds;
+            var proc = _downloadProcess;
+            if (curProcessIds != null)
             {
-                foreach (var ytDlpCurProcessId in ytDlpCurProcessIds)
+                foreach (var ytDlpCurProcessId in curProcessIds)
                 {
                     Process process = null;
                     try
@@ -633,9 +639,9 @@ namespace fenteVan.YTDLPDownloader
                         }
                     }
                 }
-                ytDlpCurProcessIds.Clear();
+                curProcessIds.Clear();
             }
-            if (_downloadProcess != null)
+            if (proc != null)
             {
                 try
                 {
@@ -644,7 +650,7 @@ namespace fenteVan.YTDLPDownloader
                     {
                         // HasExited throws if the process was never started or is already
                         // released, which is treated as exited.
-                        hasExited = _downloadProcess.HasExited;
+                        hasExited = proc.HasExited;
                     }
                     catch
                     {
@@ -653,10 +659,7 @@ namespace fenteVan.YTDLPDownloader
 
                     if (!hasExited)
                     {
-                        _downloadProcess.Kill();
-                        // A local copy is captured so the wait does not touch the field after it
-                        // is set to null below.
-                        var proc = _downloadProcess;
+                        proc.Kill();
                         await Task.Run(() => { try { proc?.WaitForExit(); } catch { } });
                     }
                 }
@@ -665,8 +668,11 @@ namespace fenteVan.YTDLPDownloader
                 }
                 finally
                 {
-                    _downloadProcess?.Dispose();
-                    _downloadProcess = null;
+                    proc.Dispose();
+                    if (_downloadProcess == proc)
+                    {
+                        _downloadProcess = null;
+                    }
                 }
             }
         }
