@@ -14,7 +14,7 @@ namespace Lannolio.UpdateService
     {
         private ServiceUpdater _updater;
         private ILogger logger;
-        private Task mainTask;
+        private Task<Task> mainTask;
         private CancellationTokenSource cancellationTokenSource;
 
         public LannolioUpdateService()
@@ -33,9 +33,10 @@ namespace Lannolio.UpdateService
             mainTask.Start();
         }
 
-        private Task UpdaterTask()
+        private Task<Task> UpdaterTask()
         {
-            var task = new Task(async () =>
+            // The async body is the inner task, which OnStop waits for.
+            var task = new Task<Task>(async () =>
             {
 
                 while (!cancellationTokenSource.IsCancellationRequested)
@@ -73,7 +74,7 @@ namespace Lannolio.UpdateService
         protected override void OnStop()
         {
             cancellationTokenSource.Cancel();
-            mainTask.Wait();
+            mainTask.Unwrap().Wait();
         }
 
         /// <summary>

@@ -26,8 +26,8 @@ namespace Lannolio.UpdateService
 
         /// <summary>
         /// Order matters: the service is stopped before its files are replaced, and it is restarted
-        /// last. RemoveFiles and ExtractFile log their own failures, so the flag is cleared even
-        /// after a failed extraction.
+        /// last. RemoveFiles logs its own failures; a failed extraction is logged and thrown, so the
+        /// flag stays set and the next poll tries the update again.
         /// </summary>
         public void Process()
         {
@@ -184,6 +184,7 @@ namespace Lannolio.UpdateService
             catch (Exception ex)
             {
                 logger.Exception("ExtractFiles", ex);
+                throw;
             }
         }
 

@@ -4,6 +4,7 @@ using Microsoft.Win32;
 using System;
 using System.IO;
 using System.IO.Compression;
+using System.Threading;
 using Xunit;
 
 namespace Lannolio.Tests
@@ -60,6 +61,51 @@ namespace Lannolio.Tests
             Assert.False(File.Exists(Path.Combine(_folder, "outside.txt")));
             Assert.Equal("", Registry.GetValue(ServiceUpdater.RegisterPath, "status", null));
             Assert.Equal("", Registry.GetValue(ServiceUpdater.RegisterPath, "installer", null));
+        }
+
+        [Fact]
+        public void AFailedExtractionKeepsTheUpdatePending()
+        {
+            Registry.SetValue(ServiceUpdater.RegisterPath, "status", "pending");
+            File.WriteAllText(_zip, "not a zip");
+
+            Assert.ThrowsAny<Exception>(() => new ServiceUpdater(new Logger()).Process());
+
+            Assert.Equal("pending", Registry.GetValue(ServiceUpdater.RegisterPath, "status", null));
+            Assert.Equal(_zip, Registry.GetValue(ServiceUpdater.RegisterPath, "installer", null));
+        }
+
+        [Fact]
+        public void StoppingTheServiceWaitsForTheUpdateUnderWay()
+        {
+            // A large last entry keeps the extraction going for a while.
+            using (var archive = ZipFile.Open(_zip, ZipArchiveMode.Update))
+            using (var stream = archive.CreateEntry("big.bin").Open())
+            {
+                var zeros = new byte[1 << 20];
+                for (var i = 0; i < 64; i++)
+                {
+                    stream.Write(zeros, 0, zeros.Length);
+                }
+            }
+            Registry.SetValue(ServiceUpdater.RegisterPath, "status", "pending");
+            var service = new UpdateService();
+
+            service.Begin();
+            while (File.Exists(Path.Combine(_installFolder, "old.dll")))
+            {
+                Thread.Sleep(10);
+            }
+            service.End();
+
+            Assert.Equal("", Registry.GetValue(ServiceUpdater.RegisterPath, "status", null));
+        }
+
+        private class UpdateService : LannolioUpdateService
+        {
+            public void Begin() => OnStart(new string[0]);
+
+            public void End() => OnStop();
         }
 
         [Fact]
