@@ -10,7 +10,7 @@ namespace Service.Analytic
     {
         public void SendDownloadInfo(string action, MediaItem item)
         {
-            IoTContainer.IoT.Resolve<ILogger>().Info("Analytic", action, item.ID + " " + item.Status);
+            IoCContainer.IoC.Resolve<ILogger>().Info("Analytic", action, item.ID + " " + item.Status);
         }
     }
 }

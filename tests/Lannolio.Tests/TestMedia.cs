@@ -25,11 +25,11 @@ namespace Lannolio.Tests
         public static DestinationPathConfiguration Register(string root)
         {
             var paths = new DestinationPathConfiguration { TempDirectory = Path.Combine(root, "tmp"), DownloadDirectory = Path.Combine(root, "downloads") };
-            IoTContainer.IoT.Register<ILogger>(new Logger());
-            IoTContainer.IoT.Register<IDestinationPathConfiguration>(paths);
-            IoTContainer.IoT.Register<IDownloadConfiguration>(new DownloadConfiguration());
-            IoTContainer.IoT.Register<IAnalyticClient>(new AnalyticClient());
-            IoTContainer.IoT.Register(new MediaManager());
+            IoCContainer.IoC.Register<ILogger>(new Logger());
+            IoCContainer.IoC.Register<IDestinationPathConfiguration>(paths);
+            IoCContainer.IoC.Register<IDownloadConfiguration>(new DownloadConfiguration());
+            IoCContainer.IoC.Register<IAnalyticClient>(new AnalyticClient());
+            IoCContainer.IoC.Register(new MediaManager());
             return paths;
         }
 

@@ -55,7 +55,7 @@ namespace Lannolio
         public MediaItemDownloaderM3U8(MediaItem mediaItem)
         {
             this.mediaItem = mediaItem;
-            _destinationPathConfiguration = IoTContainer.IoT.Resolve<IDestinationPathConfiguration>();
+            _destinationPathConfiguration = IoCContainer.IoC.Resolve<IDestinationPathConfiguration>();
             _destinationPathConfiguration.PrepareTmpFolder();
 
             // Temp file names derive from the item ID, so Reload rebuilds the same paths and finds
@@ -67,8 +67,8 @@ namespace Lannolio
             _converter.OnErrorEvent += _converter_OnErrorEvent;
             _converter.OnSuccessEvent += _converter_OnSuccessEvent;
             _converter.OnProccessEvent += _converter_OnProccessEvent;
-            _analyticClient = IoTContainer.IoT.Resolve<IAnalyticClient>();
-            _mediaManager = IoTContainer.IoT.Resolve<MediaManager>();
+            _analyticClient = IoCContainer.IoC.Resolve<IAnalyticClient>();
+            _mediaManager = IoCContainer.IoC.Resolve<MediaManager>();
 
             // Becomes the media playlist's URI once a master playlist is resolved, so segment URIs
             // resolve against the media playlist rather than the master.
@@ -79,7 +79,7 @@ namespace Lannolio
         {
             mediaItem.ResolveOutputFileName();
             mediaItem.PrepareProcessingArgs();
-            var downloadConfiguration = IoTContainer.IoT.Resolve<IDownloadConfiguration>();
+            var downloadConfiguration = IoCContainer.IoC.Resolve<IDownloadConfiguration>();
             var threads = downloadConfiguration.UseMultiThreading ? downloadConfiguration.MaxThreads : 1;
             _converter?.Process(mediaItem.MediaRequest.Format, mediaItem.OutputFile, mediaItem.MediaRequest.StartTime, mediaItem.MediaRequest.EndTime, GetQuality(), mediaItem.TotalMediaTime, threads);
         }
@@ -139,7 +139,7 @@ namespace Lannolio
 
         private void _converter_OnErrorEvent()
         {
-            IoTContainer.IoT.Resolve<ILogger>().Info("_converter_OnErrorEvent:" + mediaItem.ID + ";", "");
+            IoCContainer.IoC.Resolve<ILogger>().Info("_converter_OnErrorEvent:" + mediaItem.ID + ";", "");
 
             if (!_saving)
             {
@@ -171,7 +171,7 @@ namespace Lannolio
             }
             catch (Exception ex)
             {
-                IoTContainer.IoT.Resolve<ILogger>().Exception("MediaItemDownloaderM3U8.RemoveMediaFiles.", ex);
+                IoCContainer.IoC.Resolve<ILogger>().Exception("MediaItemDownloaderM3U8.RemoveMediaFiles.", ex);
             }
         }
 
@@ -186,7 +186,7 @@ namespace Lannolio
             }
             catch (Exception ex)
             {
-                IoTContainer.IoT.Resolve<ILogger>().Exception("MediaItemDownloader.RemoveLannolioFiles.", ex, "audioFile: " + _audioFileInfo.FullName);
+                IoCContainer.IoC.Resolve<ILogger>().Exception("MediaItemDownloader.RemoveLannolioFiles.", ex, "audioFile: " + _audioFileInfo.FullName);
             }
 
             try
@@ -198,7 +198,7 @@ namespace Lannolio
             }
             catch (Exception ex)
             {
-                IoTContainer.IoT.Resolve<ILogger>().Exception("MediaItemDownloader.RemoveLannolioFiles.", ex, "videoFile: " + _videoFileInfo.FullName);
+                IoCContainer.IoC.Resolve<ILogger>().Exception("MediaItemDownloader.RemoveLannolioFiles.", ex, "videoFile: " + _videoFileInfo.FullName);
             }
 
             RemoveMediaFiles();
@@ -216,7 +216,7 @@ namespace Lannolio
                 _timeDownloadStart = DateTime.UtcNow;
                 _mediaFilenames = await DownloadAndParseM3U8();
 
-                var downloadConfiguration = IoTContainer.IoT.Resolve<IDownloadConfiguration>();
+                var downloadConfiguration = IoCContainer.IoC.Resolve<IDownloadConfiguration>();
                 var threads = downloadConfiguration.UseMultiThreading ? downloadConfiguration.MaxThreads : 1;
 
                 if (string.IsNullOrEmpty(mediaItem.MediaRequest.AudioUrl))
@@ -231,7 +231,7 @@ namespace Lannolio
             }
             catch (Exception ex)
             {
-                IoTContainer.IoT.Resolve<ILogger>().Exception("MediaItemDownloader Excetion: ", ex);
+                IoCContainer.IoC.Resolve<ILogger>().Exception("MediaItemDownloader Excetion: ", ex);
                 DownloadCanceled(ex);
             }
         }
@@ -244,7 +244,7 @@ namespace Lannolio
         {
             try
             {
-                var downloadConfiguration = IoTContainer.IoT.Resolve<IDownloadConfiguration>();
+                var downloadConfiguration = IoCContainer.IoC.Resolve<IDownloadConfiguration>();
                 var threads = downloadConfiguration.UseMultiThreading ? downloadConfiguration.MaxThreads : 1;
 
                 if (!_videoLoaded)
@@ -266,7 +266,7 @@ namespace Lannolio
             }
             catch (Exception ex)
             {
-                IoTContainer.IoT.Resolve<ILogger>().Exception("MediaItemDownloader_startDownload Exception: ", ex);
+                IoCContainer.IoC.Resolve<ILogger>().Exception("MediaItemDownloader_startDownload Exception: ", ex);
                 DownloadCanceled(ex);
             }
         }
@@ -335,7 +335,7 @@ namespace Lannolio
             }
             catch (Exception ex)
             {
-                IoTContainer.IoT.Resolve<ILogger>().Exception("MediaItemDownloader.Stop", ex);
+                IoCContainer.IoC.Resolve<ILogger>().Exception("MediaItemDownloader.Stop", ex);
             }
         }
 
@@ -522,7 +522,7 @@ namespace Lannolio
 
             if (!response.IsSuccessStatusCode)
             {
-                IoTContainer.IoT.Resolve<ILogger>().Info($"DownloadFileAsync Response Exception: Error {response.StatusCode} - {response.ReasonPhrase}", "");
+                IoCContainer.IoC.Resolve<ILogger>().Info($"DownloadFileAsync Response Exception: Error {response.StatusCode} - {response.ReasonPhrase}", "");
                 // This exception has no inner HttpRequestException, so DownloadCanceled treats it
                 // as Error403.
                 throw new HttpRequestException("DownloadFileAsync Response Exception", new Exception());
@@ -571,7 +571,7 @@ namespace Lannolio
 
             if (!response.IsSuccessStatusCode)
             {
-                IoTContainer.IoT.Resolve<ILogger>().Info($"DownloadAudioAsync Response Exception: Error {response.StatusCode} - {response.ReasonPhrase}", "");
+                IoCContainer.IoC.Resolve<ILogger>().Info($"DownloadAudioAsync Response Exception: Error {response.StatusCode} - {response.ReasonPhrase}", "");
                 throw new HttpRequestException("DownloadAudioAsync Response Exception", new Exception());
             }
 
@@ -659,7 +659,7 @@ namespace Lannolio
 
         private void ProcessFiles()
         {
-            IoTContainer.IoT.Resolve<ILogger>().Info($"ProcessFiles:{mediaItem.ID}; VideoLoaded:{_videoLoaded}; AudioLoaded:{_audioLoaded}", "");
+            IoCContainer.IoC.Resolve<ILogger>().Info($"ProcessFiles:{mediaItem.ID}; VideoLoaded:{_videoLoaded}; AudioLoaded:{_audioLoaded}", "");
             if (_videoLoaded && _audioLoaded)
             {
                 try
@@ -675,7 +675,7 @@ namespace Lannolio
                 catch (Exception ex)
                 {
                     mediaItem.Status = MediaItemStatus.ProcessingFailed;
-                    IoTContainer.IoT.Resolve<ILogger>().Exception("MediaItemDownloaderM3U8.ProcessFiles", ex);
+                    IoCContainer.IoC.Resolve<ILogger>().Exception("MediaItemDownloaderM3U8.ProcessFiles", ex);
                 }
             }
         }

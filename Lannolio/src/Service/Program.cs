@@ -18,12 +18,12 @@ namespace Service
     {
         public static void Main()
         {
-            IoTContainer.IoT.Register<ILogger>(new Logger());
-            IoTContainer.IoT.Register<IDestinationPathConfiguration>(new DestinationPathConfiguration());
-            IoTContainer.IoT.Register<IDownloadConfiguration>(new DownloadConfiguration());
-            IoTContainer.IoT.Register<IAnalyticClient>(new AnalyticClient());
+            IoCContainer.IoC.Register<ILogger>(new Logger());
+            IoCContainer.IoC.Register<IDestinationPathConfiguration>(new DestinationPathConfiguration());
+            IoCContainer.IoC.Register<IDownloadConfiguration>(new DownloadConfiguration());
+            IoCContainer.IoC.Register<IAnalyticClient>(new AnalyticClient());
             var mediaManager = new MediaManager();
-            IoTContainer.IoT.Register(mediaManager);
+            IoCContainer.IoC.Register(mediaManager);
 
             MediaItem item = null;
             IMediaItemDownloader downloader = null;

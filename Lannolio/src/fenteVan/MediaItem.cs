@@ -51,7 +51,7 @@ namespace fenteVan
         /// </summary>
         public void ResolveOutputFileName()
         {
-            var folder = IoTContainer.IoT.Resolve<IDestinationPathConfiguration>().DownloadDirectory;
+            var folder = IoCContainer.IoC.Resolve<IDestinationPathConfiguration>().DownloadDirectory;
             Directory.CreateDirectory(folder);
 
             var title = MediaRequest.Title ?? ID;

@@ -46,7 +46,7 @@ namespace fenteVan.YTDLPDownloader
             this.mediaItem = mediaItem;
             _downloadURl = mediaItem.MediaRequest.TrackUrl;
             _formatid = mediaItem.MediaRequest.FormatId;
-            _destinationPathConfiguration = IoTContainer.IoT.Resolve<IDestinationPathConfiguration>();
+            _destinationPathConfiguration = IoCContainer.IoC.Resolve<IDestinationPathConfiguration>();
             _destinationPathConfiguration.PrepareTmpFolder();
             // The temp file is named after the item ID, so each item has its own download path.
             _downloadFileInfo = new FileInfo(Path.Combine(_destinationPathConfiguration.TempDirectory, mediaItem.ID + ".lannolio"));
@@ -56,8 +56,8 @@ namespace fenteVan.YTDLPDownloader
             _converter.OnSuccessEvent += _converter_OnSuccessEvent;
             _converter.OnProccessEvent += _converter_OnProccessEvent;
             _converter.OnErrorEvent += _converter_OnErrorEvent;
-            _analyticClient = IoTContainer.IoT.Resolve<IAnalyticClient>();
-            _mediaManager = IoTContainer.IoT.Resolve<MediaManager>();
+            _analyticClient = IoCContainer.IoC.Resolve<IAnalyticClient>();
+            _mediaManager = IoCContainer.IoC.Resolve<MediaManager>();
         }
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace fenteVan.YTDLPDownloader
                 // A missing format id fails immediately without starting yt-dlp.
                 if (string.IsNullOrEmpty(_formatid))
                 {
-                    IoTContainer.IoT.Resolve<ILogger>().Info($"Download Param Error: [FormatId]", "");
+                    IoCContainer.IoC.Resolve<ILogger>().Info($"Download Param Error: [FormatId]", "");
                     mediaItem.Status = MediaItemStatus.DownloadingFailed;
                     return;
                 }
@@ -102,7 +102,7 @@ namespace fenteVan.YTDLPDownloader
             }
             catch (Exception e)
             {
-                IoTContainer.IoT.Resolve<ILogger>().Exception("YTDLPDownloader", e);
+                IoCContainer.IoC.Resolve<ILogger>().Exception("YTDLPDownloader", e);
                 DownloadCanceled(e);
             }
         }
@@ -173,7 +173,7 @@ namespace fenteVan.YTDLPDownloader
             }
             catch (Exception ex)
             {
-                IoTContainer.IoT.Resolve<ILogger>().Exception("YTDLPDownloader.Stop", ex);
+                IoCContainer.IoC.Resolve<ILogger>().Exception("YTDLPDownloader.Stop", ex);
             }
         }
 
@@ -207,7 +207,7 @@ namespace fenteVan.YTDLPDownloader
 
             // Get process IDs before starting the process
             ytDlpOldProcessIds = await GetProcessesIdAsync();
-            var ytSetting = IoTContainer.IoT.Resolve<IDownloadConfiguration>();
+            var ytSetting = IoCContainer.IoC.Resolve<IDownloadConfiguration>();
             int numberOfThreads = ytSetting.UseMultiThreading ? ytSetting.MaxThreads : 1;
 
             var downloadLimit = ytSetting.DownloadSpeedLimit + "M";
@@ -425,7 +425,7 @@ namespace fenteVan.YTDLPDownloader
                         }
                         else
                         {
-                            IoTContainer.IoT.Resolve<ILogger>().Info($"Download Output Error: [Error parsing progress percentage]", "");
+                            IoCContainer.IoC.Resolve<ILogger>().Info($"Download Output Error: [Error parsing progress percentage]", "");
                         }
                     }
                 }
@@ -450,11 +450,11 @@ namespace fenteVan.YTDLPDownloader
                 if (IsErrorMessage(data))
                 {
                     _downloadFailed = true;
-                    IoTContainer.IoT.Resolve<ILogger>().Info($"Download Error: [{data}]", $"");
+                    IoCContainer.IoC.Resolve<ILogger>().Info($"Download Error: [{data}]", $"");
                 }
                 else
                 {
-                    IoTContainer.IoT.Resolve<ILogger>().Info($"Download Warning: [{data}]", $"");
+                    IoCContainer.IoC.Resolve<ILogger>().Info($"Download Warning: [{data}]", $"");
                 }
             }
         }
@@ -509,7 +509,7 @@ namespace fenteVan.YTDLPDownloader
             mediaItem.ResolveOutputFileName();
             mediaItem.PrepareProcessingArgs();
 
-            var downloadConfiguration = IoTContainer.IoT.Resolve<IDownloadConfiguration>();
+            var downloadConfiguration = IoCContainer.IoC.Resolve<IDownloadConfiguration>();
             var threadsCount = downloadConfiguration.UseMultiThreading ? downloadConfiguration.MaxThreads : 1;
 
             _converter?.Process(mediaItem.MediaRequest.Format, mediaItem.OutputFile, mediaItem.MediaRequest.StartTime, mediaItem.MediaRequest.EndTime, GetQuality(), mediaItem.TotalMediaTime, threadsCount);
@@ -517,7 +517,7 @@ namespace fenteVan.YTDLPDownloader
 
         private void ProcessFiles()
         {
-            IoTContainer.IoT.Resolve<ILogger>().Info($"ProcessFiles:{mediaItem.ID}; VideoLoaded:{_videoLoaded}; AudioLoaded:{_audioLoaded}", "");
+            IoCContainer.IoC.Resolve<ILogger>().Info($"ProcessFiles:{mediaItem.ID}; VideoLoaded:{_videoLoaded}; AudioLoaded:{_audioLoaded}", "");
             if (_videoLoaded && _audioLoaded)
             {
                 try
@@ -533,7 +533,7 @@ namespace fenteVan.YTDLPDownloader
                 catch (Exception ex)
                 {
                     mediaItem.Status = MediaItemStatus.ProcessingFailed;
-                    IoTContainer.IoT.Resolve<ILogger>().Exception("YTDLPDownloader.ProcessFiles", ex);
+                    IoCContainer.IoC.Resolve<ILogger>().Exception("YTDLPDownloader.ProcessFiles", ex);
                 }
             }
         }
@@ -590,7 +590,7 @@ namespace fenteVan.YTDLPDownloader
 
         private void _converter_OnErrorEvent()
         {
-            IoTContainer.IoT.Resolve<ILogger>().Info("_converter_OnErrorEvent:" + mediaItem.ID + ";", "");
+            IoCContainer.IoC.Resolve<ILogger>().Info("_converter_OnErrorEvent:" + mediaItem.ID + ";", "");
             if (!_saving)
             {
                 if (mediaItem.Status == MediaItemStatus.Processing)
@@ -756,7 +756,7 @@ namespace fenteVan.YTDLPDownloader
             }
             catch (Exception ex)
             {
-                IoTContainer.IoT.Resolve<ILogger>().Exception("YTDLPDownloader.RemoveLannolioFiles.", ex, "videoFile: " + _downloadFileInfo.FullName);
+                IoCContainer.IoC.Resolve<ILogger>().Exception("YTDLPDownloader.RemoveLannolioFiles.", ex, "videoFile: " + _downloadFileInfo.FullName);
             }
         }
     }

@@ -31,7 +31,7 @@ namespace Service.MessageBus.MessageHandlers
                 }
 
                 var command = BuildYtDlpCommand(url, paramArray);
-                IoTContainer.IoT.Resolve<ILogger>().Info("VideoGetInfo", "Executing: " + command);
+                IoCContainer.IoC.Resolve<ILogger>().Info("VideoGetInfo", "Executing: " + command);
 
                 var (output, errors) = RunYtDlpCommandAsync(command).Result;
 
@@ -50,7 +50,7 @@ namespace Service.MessageBus.MessageHandlers
             }
             catch (Exception ex)
             {
-                IoTContainer.IoT.Resolve<ILogger>().Exception("VideoGetInfoHandler", ex);
+                IoCContainer.IoC.Resolve<ILogger>().Exception("VideoGetInfoHandler", ex);
                 return CreateErrorResponse(message.Id, "Execution failed: " + ex.Message);
             }
         }

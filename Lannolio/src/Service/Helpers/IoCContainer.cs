@@ -6,9 +6,9 @@ namespace Service.Helpers
     /// <summary>
     /// Holds one instance per type; the start registers them and the downloaders resolve them.
     /// </summary>
-    public class IoTContainer
+    public class IoCContainer
     {
-        public static readonly IoTContainer IoT = new IoTContainer();
+        public static readonly IoCContainer IoC = new IoCContainer();
 
         private readonly Dictionary<Type, object> _instances = new Dictionary<Type, object>();
         private readonly object _lock = new object();
