@@ -7,6 +7,7 @@ using Service.Helpers;
 using Lannolio.UpdateService.Logger;
 using Service.MediaConverters;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -18,11 +19,11 @@ namespace fenteVan.YTDLPDownloader
 {
     public class YTDLPDownloader : IMediaItemDownloader
     {
-        private string _YT_DLP_ExecutionFile;
-        System.Collections.Generic.List<int> ytDlpOldProcessIds = new System.Collections.Generic.List<int>();
-        System.Collections.Generic.List<int> ytDlpNewProcessIds = new System.Collections.Generic.List<int>();
-        System.Collections.Generic.List<int> ytDlpCurProcessIds = new System.Collections.Generic.List<int>();
-        private string _downloadURl = string.Empty;
+        private string _ytDlpExecutionFile;
+        List<int> ytDlpOldProcessIds = new List<int>();
+        List<int> ytDlpNewProcessIds = new List<int>();
+        List<int> ytDlpCurProcessIds = new List<int>();
+        private string _downloadUrl = string.Empty;
         private readonly MediaItem mediaItem;
         private readonly FFMpegConverter _converter;
         private FileInfo _downloadFileInfo;
@@ -34,7 +35,7 @@ namespace fenteVan.YTDLPDownloader
         private bool _audioLoaded = false;
         private DateTime _timeDownloadStart;
         private Process _downloadProcess;
-        private string _formatid = string.Empty;
+        private string _formatId = string.Empty;
 
         // Track errors and timeouts
         private bool _downloadFailed = false;
@@ -42,10 +43,10 @@ namespace fenteVan.YTDLPDownloader
 
         public YTDLPDownloader(MediaItem mediaItem)
         {
-            _YT_DLP_ExecutionFile = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "yt-dlp.exe");
+            _ytDlpExecutionFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "yt-dlp.exe");
             this.mediaItem = mediaItem;
-            _downloadURl = mediaItem.MediaRequest.TrackUrl;
-            _formatid = mediaItem.MediaRequest.FormatId;
+            _downloadUrl = mediaItem.MediaRequest.TrackUrl;
+            _formatId = mediaItem.MediaRequest.FormatId;
             _destinationPathConfiguration = IoCContainer.IoC.Resolve<IDestinationPathConfiguration>();
             _destinationPathConfiguration.PrepareTmpFolder();
             // The temp file is named after the item ID, so each item has its own download path.
@@ -84,7 +85,7 @@ namespace fenteVan.YTDLPDownloader
                 _timeDownloadStart = DateTime.UtcNow;
 
                 // A missing format id fails immediately without starting yt-dlp.
-                if (string.IsNullOrEmpty(_formatid))
+                if (string.IsNullOrEmpty(_formatId))
                 {
                     IoCContainer.IoC.Resolve<ILogger>().Info($"Download Param Error: [FormatId]", "");
                     mediaItem.Status = MediaItemStatus.DownloadingFailed;
@@ -92,7 +93,7 @@ namespace fenteVan.YTDLPDownloader
                 }
 
                 // Await the actual download asynchronously
-                await DownloadContent(_formatid, _downloadFileInfo.FullName);
+                await DownloadContent(_formatId, _downloadFileInfo.FullName);
 
                 // The merge runs only if both stages were detected as finished from the output.
                 if (_videoLoaded && _audioLoaded)
@@ -207,21 +208,21 @@ namespace fenteVan.YTDLPDownloader
 
             // Get process IDs before starting the process
             ytDlpOldProcessIds = await GetProcessesIdAsync();
-            var ytSetting = IoCContainer.IoC.Resolve<IDownloadConfiguration>();
-            int numberOfThreads = ytSetting.UseMultiThreading ? ytSetting.MaxThreads : 1;
+            var downloadConfiguration = IoCContainer.IoC.Resolve<IDownloadConfiguration>();
+            int numberOfThreads = downloadConfiguration.UseMultiThreading ? downloadConfiguration.MaxThreads : 1;
 
-            var downloadLimit = ytSetting.DownloadSpeedLimit + "M";
+            var downloadLimit = downloadConfiguration.DownloadSpeedLimit + "M";
             // The output template and the exec hook both point at the same path, so whatever file
             // yt-dlp produces ends up as the ".lannolio" file the converter reads; "{}" is escaped
             // as "{{}}" so yt-dlp receives the literal placeholder for the finished file path, and
             // the destination is quoted within the command, since the path may hold spaces.
-            string cmdLine = $"-N {numberOfThreads} -r {downloadLimit} -f {QuoteArgument(formatId)} -o \"{outPath}\" --exec \"move /y {{}} \\\"{outPath}\\\"\" {QuoteArgument(_downloadURl)}";
+            string cmdLine = $"-N {numberOfThreads} -r {downloadLimit} -f {QuoteArgument(formatId)} -o \"{outPath}\" --exec \"move /y {{}} \\\"{outPath}\\\"\" {QuoteArgument(_downloadUrl)}";
             // prepare the process
             _downloadProcess = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
-                    FileName = _YT_DLP_ExecutionFile,
+                    FileName = _ytDlpExecutionFile,
                     Arguments = cmdLine,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
@@ -334,13 +335,13 @@ namespace fenteVan.YTDLPDownloader
                 {
                     return speed * 1024 * 1024;
                 }
-                else if (float.TryParse(text.Replace("KiB/s",""), NumberStyles.Float, CultureInfo.InvariantCulture, out float t2))
+                else if (float.TryParse(text.Replace("KiB/s",""), NumberStyles.Float, CultureInfo.InvariantCulture, out speed))
                 {
-                    return t2 * 1024;
+                    return speed * 1024;
                 }
-                else if (float.TryParse(text.Replace("B/s",""), NumberStyles.Float, CultureInfo.InvariantCulture, out float t3))
+                else if (float.TryParse(text.Replace("B/s",""), NumberStyles.Float, CultureInfo.InvariantCulture, out speed))
                 {
-                    return t3;
+                    return speed;
                 }
             }
             return 0;
@@ -351,10 +352,10 @@ namespace fenteVan.YTDLPDownloader
             // The ETA is the tail of the line after "ETA "; only 4 to 9 characters are accepted,
             // which fits "mm:ss" or "hh:mm:ss".
             var start = data.IndexOf("ETA") + 4;
-            var candidates = data.Length;
-            if (start > 0 && candidates - start > 3 && candidates - start < 10)
+            var end = data.Length;
+            if (start > 0 && end - start > 3 && end - start < 10)
             {
-                string text = data.Substring(start, candidates - start).Trim();
+                string text = data.Substring(start, end - start).Trim();
                 var parts = text.Split(':');
                 if (parts.Length == 2)
                 {
@@ -677,24 +678,24 @@ namespace fenteVan.YTDLPDownloader
             }
         }
 
-        private async Task<System.Collections.Generic.List<int>> GetProcessesIdAsync(string processName = "yt-dlp")
+        private async Task<List<int>> GetProcessesIdAsync(string processName = "yt-dlp")
         {
             Process[] processes = await Task.Run(() => Process.GetProcessesByName(processName));
             if (processes.Length > 0)
             {
                 return processes.Select(p => p.Id).ToList();
             }
-            return new System.Collections.Generic.List<int>();
+            return new List<int>();
         }
 
         /// <summary>
         /// Returns the IDs in secondList that are absent from firstList, i.e. processes that
         /// appeared since the snapshot.
         /// </summary>
-        private System.Collections.Generic.List<int> GetCurrentProcessId(System.Collections.Generic.List<int> firstList, System.Collections.Generic.List<int> secondList)
+        private List<int> GetCurrentProcessId(List<int> firstList, List<int> secondList)
         {
-            var basedList = new System.Collections.Generic.HashSet<int>(firstList);
-            var currentList = new System.Collections.Generic.List<int>();
+            var basedList = new HashSet<int>(firstList);
+            var currentList = new List<int>();
 
             foreach (var id in secondList)
             {
