@@ -109,7 +109,7 @@ namespace Lannolio
                     // The 11 characters after " time=" have the form hh:mm:ss.ff, for example
                     // "00:01:30.50", which gives 90 seconds.
                     var time = line.Substring(timePos + 6, 11);
-                    if (DateTime.TryParseExact(time, "hh:mm:ss.ff", System.Globalization.CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dd))
+                    if (DateTime.TryParseExact(time, "hh:mm:ss.ff", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dd))
                     {
                         var currentSeconds = (dd.Hour * 60 + dd.Minute) * 60 + dd.Second;
                         // With a total of 360 seconds, 90 seconds gives 25. A total below 1 yields
@@ -216,9 +216,6 @@ namespace Lannolio
                 _timeDownloadStart = DateTime.UtcNow;
                 _mediaFilenames = await DownloadAndParseM3U8();
 
-                var downloadConfiguration = IoCContainer.IoC.Resolve<IDownloadConfiguration>();
-                var threads = downloadConfiguration.UseMultiThreading ? downloadConfiguration.MaxThreads : 1;
-
                 if (string.IsNullOrEmpty(mediaItem.MediaRequest.AudioUrl))
                 {
                     // With no separate audio URL, audio counts as already loaded so that
@@ -227,7 +224,7 @@ namespace Lannolio
                 }
 
                 // Not awaited; its own catch reports any failure.
-                startDownload();
+                StartDownload();
             }
             catch (Exception ex)
             {
@@ -240,7 +237,7 @@ namespace Lannolio
         /// Also the resume entry point. The flags decide which stages still run, so a finished
         /// video merge is never repeated.
         /// </summary>
-        public async void startDownload()
+        public async void StartDownload()
         {
             try
             {
@@ -302,7 +299,7 @@ namespace Lannolio
                 var activeQueueItemId = _mediaManager.GetActiveItem(addonId);
                 if (activeQueueItemId != null)
                 {
-                    // another task is already active, set to to awaiting
+                    // another task is already active, set to awaiting
                     mediaItem.Status = MediaItemStatus.InQueue;
                     return;
                 }
@@ -311,7 +308,7 @@ namespace Lannolio
             }
             _analyticClient.SendDownloadInfo("resumed", mediaItem);
             _isStopped = false;
-            startDownload();
+            StartDownload();
         }
 
         public void Stop(bool saving = false)
@@ -407,7 +404,7 @@ namespace Lannolio
             // Disposing this client leaves no reference to it; segment downloads create their own.
             using var client = new HttpClient();
 
-            var m3u8Contents = await getM3U8Contents(client, _baseUri.ToString());
+            var m3u8Contents = await GetM3U8Contents(client, _baseUri.ToString());
             var masterURL = GetMasterURLFromM3U8(m3u8Contents);
 
             List<string> mediaURL = new List<string>();
@@ -419,14 +416,14 @@ namespace Lannolio
             {
                 // Relative master entries resolve against the master URL.
                 _baseUri = new Uri(_baseUri, masterURL);
-                m3u8Contents = await getM3U8Contents(client, _baseUri.ToString());
+                m3u8Contents = await GetM3U8Contents(client, _baseUri.ToString());
                 mediaURL = GetMediaURLFromM3U8(m3u8Contents);
             }
 
             return mediaURL;
         }
 
-        private async Task<string> getM3U8Contents(HttpClient client, string url)
+        private async Task<string> GetM3U8Contents(HttpClient client, string url)
         {
             // Each playlist request gets 10 seconds.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
@@ -603,10 +600,10 @@ namespace Lannolio
                 return;
             }
 
-            var requestException = exception as System.Net.Http.HttpRequestException;
+            var requestException = exception as HttpRequestException;
             if (requestException != null)
             {
-                if (requestException.InnerException is System.Net.Http.HttpRequestException httpException)
+                if (requestException.InnerException is HttpRequestException httpException)
                 {
                     if (httpException.Data.Contains("StatusCode"))
                     {
@@ -636,9 +633,9 @@ namespace Lannolio
             {
                 mediaItem.Status = MediaItemStatus.Error404;
             }
-            else if (exception is System.Threading.Tasks.TaskCanceledException)
+            else if (exception is TaskCanceledException)
             {
-                // download cannceled
+                // download canceled
             }
             else if (exception is TooManyRetriesException)
             {
