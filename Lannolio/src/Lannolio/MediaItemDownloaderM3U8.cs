@@ -66,7 +66,7 @@ namespace Lannolio
             _converter = new FFMpegConverter(_audioFileInfo.FullName, _videoFileInfo.FullName);
             _converter.OnErrorEvent += _converter_OnErrorEvent;
             _converter.OnSuccessEvent += _converter_OnSuccessEvent;
-            _converter.OnProccessEvent += _converter_OnProccessEvent;
+            _converter.OnProcessEvent += _converter_OnProcessEvent;
             _analyticClient = IoCContainer.IoC.Resolve<IAnalyticClient>();
             _mediaManager = IoCContainer.IoC.Resolve<MediaManager>();
 
@@ -99,7 +99,7 @@ namespace Lannolio
             }
         }
 
-        private void _converter_OnProccessEvent(string line)
+        private void _converter_OnProcessEvent(string line)
         {
             var timePos = line.IndexOf(" time=");
             if (line.IndexOf("frame=") == 0 || line.IndexOf("size=") == 0)

@@ -17,7 +17,7 @@ namespace Service.MediaConverters
         /// <summary>
         /// Each line that ffmpeg writes to stderr.
         /// </summary>
-        public event Action<string> OnProccessEvent;
+        public event Action<string> OnProcessEvent;
 
         private static readonly string[] AudioFormats = { "mp3", "m4a" };
 
@@ -77,7 +77,7 @@ namespace Service.MediaConverters
             {
                 if (e.Data != null)
                 {
-                    OnProccessEvent?.Invoke(e.Data);
+                    OnProcessEvent?.Invoke(e.Data);
                 }
             };
             process.Exited += (sender, e) =>

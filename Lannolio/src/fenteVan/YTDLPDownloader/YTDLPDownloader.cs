@@ -55,7 +55,7 @@ namespace fenteVan.YTDLPDownloader
             // as its two inputs.
             _converter = new FFMpegConverter(_downloadFileInfo.FullName + "_audio", _downloadFileInfo.FullName);
             _converter.OnSuccessEvent += _converter_OnSuccessEvent;
-            _converter.OnProccessEvent += _converter_OnProccessEvent;
+            _converter.OnProcessEvent += _converter_OnProcessEvent;
             _converter.OnErrorEvent += _converter_OnErrorEvent;
             _analyticClient = IoCContainer.IoC.Resolve<IAnalyticClient>();
             _mediaManager = IoCContainer.IoC.Resolve<MediaManager>();
@@ -558,7 +558,7 @@ namespace fenteVan.YTDLPDownloader
             }
         }
 
-        private void _converter_OnProccessEvent(string line)
+        private void _converter_OnProcessEvent(string line)
         {
             int startIndex = line.IndexOf(" time=");
             if (line.IndexOf("frame=") == 0 || line.IndexOf("size=") == 0)
