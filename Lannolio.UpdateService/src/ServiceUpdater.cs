@@ -10,12 +10,12 @@ namespace Lannolio.UpdateService
 {
 
     /// <summary>
-    /// Applies an update that is flagged under RegisterPath and installs it into the folder stored
+    /// Applies an update that is flagged under RegistryPath and installs it into the folder stored
     /// in "path".
     /// </summary>
     public class ServiceUpdater
     {
-        public const string RegisterPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Lannolio";
+        public const string RegistryPath = @"HKEY_LOCAL_MACHINE\SOFTWARE\Lannolio";
 
         private readonly ILogger logger;
 
@@ -36,7 +36,7 @@ namespace Lannolio.UpdateService
                 StopProcess();
                 RemoveFiles();
                 ExtractFile();
-                ResetRegister();
+                ResetRegistry();
                 StartProcess();
             }
         }
@@ -87,19 +87,19 @@ namespace Lannolio.UpdateService
             // A missing value yields "check", so only an exact, case-sensitive "pending" triggers
             // an update. A missing key makes GetValue return null, and ToString then throws into
             // the polling loop.
-            var status = Registry.GetValue(RegisterPath, "status", "check").ToString();
+            var status = Registry.GetValue(RegistryPath, "status", "check").ToString();
             return status.Equals("pending");
         }
 
 
         private string GetInstalledPath()
         {
-            return Registry.GetValue(RegisterPath, "path", "").ToString();
+            return Registry.GetValue(RegistryPath, "path", "").ToString();
         }
 
         private string GetInstallerPath()
         {
-            return Registry.GetValue(RegisterPath, "installer", "").ToString();
+            return Registry.GetValue(RegistryPath, "installer", "").ToString();
         }
 
         private void RemoveFiles()
@@ -188,11 +188,11 @@ namespace Lannolio.UpdateService
             }
         }
 
-        private void ResetRegister()
+        private void ResetRegistry()
         {
             // Clearing these stops the next poll from reapplying the same archive; "path" is kept.
-            Registry.SetValue(RegisterPath, "installer", "");
-            Registry.SetValue(RegisterPath, "status", "");
+            Registry.SetValue(RegistryPath, "installer", "");
+            Registry.SetValue(RegistryPath, "status", "");
         }
 
     }

@@ -35,8 +35,8 @@ namespace Lannolio.Tests
                     }
                 }
             }
-            Registry.SetValue(ServiceUpdater.RegisterPath, "path", _installFolder);
-            Registry.SetValue(ServiceUpdater.RegisterPath, "installer", _zip);
+            Registry.SetValue(ServiceUpdater.RegistryPath, "path", _installFolder);
+            Registry.SetValue(ServiceUpdater.RegistryPath, "installer", _zip);
         }
 
         public void Dispose()
@@ -48,7 +48,7 @@ namespace Lannolio.Tests
         [Fact]
         public void PendingUpdateReplacesTheInstalledFiles()
         {
-            Registry.SetValue(ServiceUpdater.RegisterPath, "status", "pending");
+            Registry.SetValue(ServiceUpdater.RegistryPath, "status", "pending");
 
             new ServiceUpdater(new Logger()).Process();
 
@@ -59,20 +59,20 @@ namespace Lannolio.Tests
             Assert.True(File.Exists(Path.Combine(_installFolder, "sub", "kept.txt")));
             Assert.False(File.Exists(Path.Combine(_installFolder, "old.dll")));
             Assert.False(File.Exists(Path.Combine(_folder, "outside.txt")));
-            Assert.Equal("", Registry.GetValue(ServiceUpdater.RegisterPath, "status", null));
-            Assert.Equal("", Registry.GetValue(ServiceUpdater.RegisterPath, "installer", null));
+            Assert.Equal("", Registry.GetValue(ServiceUpdater.RegistryPath, "status", null));
+            Assert.Equal("", Registry.GetValue(ServiceUpdater.RegistryPath, "installer", null));
         }
 
         [Fact]
         public void AFailedExtractionKeepsTheUpdatePending()
         {
-            Registry.SetValue(ServiceUpdater.RegisterPath, "status", "pending");
+            Registry.SetValue(ServiceUpdater.RegistryPath, "status", "pending");
             File.WriteAllText(_zip, "not a zip");
 
             Assert.ThrowsAny<Exception>(() => new ServiceUpdater(new Logger()).Process());
 
-            Assert.Equal("pending", Registry.GetValue(ServiceUpdater.RegisterPath, "status", null));
-            Assert.Equal(_zip, Registry.GetValue(ServiceUpdater.RegisterPath, "installer", null));
+            Assert.Equal("pending", Registry.GetValue(ServiceUpdater.RegistryPath, "status", null));
+            Assert.Equal(_zip, Registry.GetValue(ServiceUpdater.RegistryPath, "installer", null));
         }
 
         [Fact]
@@ -88,7 +88,7 @@ namespace Lannolio.Tests
                     stream.Write(zeros, 0, zeros.Length);
                 }
             }
-            Registry.SetValue(ServiceUpdater.RegisterPath, "status", "pending");
+            Registry.SetValue(ServiceUpdater.RegistryPath, "status", "pending");
             var service = new UpdateService();
 
             service.Begin();
@@ -98,7 +98,7 @@ namespace Lannolio.Tests
             }
             service.End();
 
-            Assert.Equal("", Registry.GetValue(ServiceUpdater.RegisterPath, "status", null));
+            Assert.Equal("", Registry.GetValue(ServiceUpdater.RegistryPath, "status", null));
         }
 
         private class UpdateService : LannolioUpdateService
@@ -115,14 +115,14 @@ namespace Lannolio.Tests
             {
                 if (status != null)
                 {
-                    Registry.SetValue(ServiceUpdater.RegisterPath, "status", status);
+                    Registry.SetValue(ServiceUpdater.RegistryPath, "status", status);
                 }
 
                 new ServiceUpdater(new Logger()).Process();
 
                 Assert.True(File.Exists(Path.Combine(_installFolder, "old.dll")));
                 Assert.False(File.Exists(Path.Combine(_installFolder, "new.dll")));
-                Assert.Equal(_zip, Registry.GetValue(ServiceUpdater.RegisterPath, "installer", null));
+                Assert.Equal(_zip, Registry.GetValue(ServiceUpdater.RegistryPath, "installer", null));
             }
         }
     }
