@@ -1,11 +1,7 @@
 using Lannolio.UpdateService.Logger;
 using System;
 using System.ServiceProcess;
-using ILogger = Lannolio.UpdateService.Logger.ILogger;
-using Logger = Lannolio.UpdateService.Logger.Logger;
 using System.Threading.Tasks;
-using System.Diagnostics;
-using Lannolio.UpdateService.Services.Installers;
 using System.Threading;
 
 namespace Lannolio.UpdateService
@@ -36,7 +32,7 @@ namespace Lannolio.UpdateService
         private Task<Task> UpdaterTask()
         {
             // The async body is the inner task, which OnStop waits for.
-            var task = new Task<Task>(async () =>
+            return new Task<Task>(async () =>
             {
 
                 while (!cancellationTokenSource.IsCancellationRequested)
@@ -68,7 +64,6 @@ namespace Lannolio.UpdateService
                 }
 
             });
-            return task;
         }
 
         protected override void OnStop()
@@ -89,7 +84,7 @@ namespace Lannolio.UpdateService
             Console.WriteLine("Service stopping...");
             OnStop();
             Console.WriteLine("Service stopped. Closing in 5 seconds.");
-            System.Threading.Thread.Sleep(5000);
+            Thread.Sleep(5000);
         }
     }
 }
