@@ -109,9 +109,9 @@ namespace Lannolio
                     // The 11 characters after " time=" have the form hh:mm:ss.ff, for example
                     // "00:01:30.50", which gives 90 seconds.
                     var time = line.Substring(timePos + 6, 11);
-                    if (DateTime.TryParseExact(time, "hh:mm:ss.ff", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime dd))
+                    if (DateTime.TryParseExact(time, "hh:mm:ss.ff", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime progressTime))
                     {
-                        var currentSeconds = (dd.Hour * 60 + dd.Minute) * 60 + dd.Second;
+                        var currentSeconds = (progressTime.Hour * 60 + progressTime.Minute) * 60 + progressTime.Second;
                         // With a total of 360 seconds, 90 seconds gives 25. A total below 1 yields
                         // 0 instead of dividing by it.
                         var calculated = mediaItem.TotalMediaTime < 1 ? 0 : (currentSeconds * 100) / mediaItem.TotalMediaTime;
